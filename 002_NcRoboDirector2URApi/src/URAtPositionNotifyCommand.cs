@@ -136,7 +136,7 @@ namespace NcRoboDirector2.URApi
             {
                 if (!statusUpdater.NewCartesianPacketArrived.WaitOne(1000) || !statusUpdater.NewJointPacketArrived.WaitOne(1000))
                 {
-                    Logger.AddEntry(LoggingLevelInfo.Warning, string.Format(Resource.strWarnPositionReachedNoPositionData, RobotID));
+                    Logger.AddEntry(LoggingLevelInfo.Warn, string.Format(Resource.strWarnPositionReachedNoPositionData, RobotID));
                     // Setting the counter to 1 makes this the last attempt after a packet timeout.
                     maxRetries = 1;
                 }

@@ -7,7 +7,7 @@ namespace NcRoboDirector2.URApi
     internal class URSetDigitalOutputCommand : SimpleRobotCommand<URRobotStatusUpdater, IURRobotConnection>
     {
         private Tuple<Int32, Boolean>[] m_Bits;
-        public URSetDigitalOutputCommand(Tuple<Int32, Boolean>[] bits)
+        public URSetDigitalOutputCommand(params Tuple<Int32, Boolean>[] bits)
             : base(0)
         {
             m_Bits = bits;

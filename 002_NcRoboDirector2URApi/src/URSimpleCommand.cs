@@ -6,7 +6,7 @@ namespace NcRoboDirector2.URApi
     {
         private string m_Message;
         private bool m_Dashboard;
-        public URSimpleCommand(string message, bool compress = false, int commandId = 0, bool immediate = false, bool dashboard = false)
+        public URSimpleCommand(string message, bool compress = false, RobotCommandTypeInfo commandId = RobotCommandTypeInfo.None, bool immediate = false, bool dashboard = false)
             : base(commandId, compress, immediate)
         {
             m_Message = message;

@@ -218,7 +218,7 @@ namespace NcRoboDirector2.URApi
                         catch(Exception ex)
                         {
                             URConnectionStatus = URConnectionStatus.NOT_CONNECTED;
-                            Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, string.Format(Resources.strErrConnectionUnhandledException, hostName, ex.Message));
+                            Logger.AddEntry(LoggingLevelInfo.Error, string.Format(Resources.strErrConnectionUnhandledException, hostName, ex.Message));
                             m_cancelConnectionSource?.Cancel();
                         }
 
@@ -275,7 +275,7 @@ namespace NcRoboDirector2.URApi
                 }
                 else
                 {
-                    Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrMessageCouldNotBeSent);
+                    Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrMessageCouldNotBeSent);
                     throw new Exception(Resources.strErrMessageCouldNotBeSent);
                 }
             }
@@ -302,7 +302,7 @@ namespace NcRoboDirector2.URApi
                 }
                 else
                 {
-                    Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrMessageCouldNotBeSent);
+                    Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrMessageCouldNotBeSent);
                     throw new Exception(Resources.strErrMessageCouldNotBeSent);
                 }
             }
@@ -399,7 +399,7 @@ namespace NcRoboDirector2.URApi
                         URConnectionStatus = URConnectionStatus.CONNECTING;
                         this.m_ReconnectToRobot.Reset();
 
-                        Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_WARNING, Resources.strWarnReconnection);
+                        Logger.AddEntry(LoggingLevelInfo.Warn, Resources.strWarnReconnection);
 
                         Task asyncClose = Task.Run(() =>
                         {
@@ -425,7 +425,7 @@ namespace NcRoboDirector2.URApi
                         if (taskIndex == 1)
                         {
                             fullCancellation.Cancel();
-                            Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrReconnectionFailedTimeout);
+                            Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrReconnectionFailedTimeout);
 
                             asyncClose.Wait();
                             continue;
@@ -504,11 +504,11 @@ namespace NcRoboDirector2.URApi
                         fullCancellation.Cancel();
                         if (taskIndex == 1)
                         {
-                            Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrConnectionOpenFailedTimeout);
+                            Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrConnectionOpenFailedTimeout);
                         }
                         else
                         {
-                            Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrConnectionOpenFailedNotInitialized);
+                            Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrConnectionOpenFailedNotInitialized);
                         }
 
                         // Waits for the open task to see the cancellation so it no longer touches
@@ -521,7 +521,7 @@ namespace NcRoboDirector2.URApi
                     URConnectionStatus = URConnectionStatus.CONNECTED;
                     m_ReconnectToRobot.Reset();
 
-                    Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_INFORMATION, string.Format(Resources.strInfoConnected, hostName));
+                    Logger.AddEntry(LoggingLevelInfo.Information, string.Format(Resources.strInfoConnected, hostName));
 
                     rtdeCancellation = new CancellationTokenSource();
 
@@ -561,7 +561,7 @@ namespace NcRoboDirector2.URApi
                     }
                     catch(Exception ex)
                     {
-                        Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, string.Format(Resources.strErrMessageListeningTaskException, ex.Message));
+                        Logger.AddEntry(LoggingLevelInfo.Error, string.Format(Resources.strErrMessageListeningTaskException, ex.Message));
                     }
                     CloseConnection();
                 }
@@ -789,7 +789,7 @@ namespace NcRoboDirector2.URApi
                             {
                                 if (URConnectionStatus != URConnectionStatus.CONNECTING)
                                 {
-                                    Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_WARNING, Resources.strWarnInvalidMessageLength);
+                                    Logger.AddEntry(LoggingLevelInfo.Warn, Resources.strWarnInvalidMessageLength);
                                     // Flush port
                                     while (
                                         m_roboConnectionProtocol.ReceiveData(ref protocolMessage, false) &&
@@ -840,7 +840,7 @@ namespace NcRoboDirector2.URApi
                     }
                     else if (DEFAULT_MESSAGE_MAX_TIME_DIFFERENCE < sw.ElapsedMilliseconds)
                     {
-                        Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, Resources.strErrMessageTimeoutExceeded);
+                        Logger.AddEntry(LoggingLevelInfo.Error, Resources.strErrMessageTimeoutExceeded);
                         sw.Restart();
                         if (URConnectionStatus != URConnectionStatus.CONNECTING)
                         {
@@ -851,7 +851,7 @@ namespace NcRoboDirector2.URApi
                 }
                 catch(Exception ex)
                 {
-                    Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR,  string.Format(Resources.strErrMessageReceive, ex.Message));
+                    Logger.AddEntry(LoggingLevelInfo.Error,  string.Format(Resources.strErrMessageReceive, ex.Message));
                     sw.Restart();
                     m_ReconnectToRobot.Set();
                 }
@@ -870,7 +870,7 @@ namespace NcRoboDirector2.URApi
                 m_roboConnectionRTDE.CloseSocket();
                 m_roboConnectionRTDE.Dispose();
                 m_roboConnectionRTDE = null;
-                Logger.AddEntry(LoggingLevelInfo.LOGGING_LEVEL_ERROR, "Could not initialize RTDE.");
+                Logger.AddEntry(LoggingLevelInfo.Error, "Could not initialize RTDE.");
                 return false;
             }
 

@@ -1,0 +1,1495 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Tasks;
+
+using NcRoboDirector2.Core.RoutePlanning.Definition;
+
+namespace NcRoboDirector2.Core
+{
+    /// <summary>
+    /// The robot director: stores the robots with their positions, groups and routes, and the
+    /// regions, and runs the robots' operations through the robot modules it is given.
+    /// Every stored-data member holds one lock while it reads or changes the store; getters
+    /// return copies, so callers cannot change the store through them.
+    /// </summary>
+    public class RoboDirectorCore : IRoboDirectorCore
+    {
+        #region Fields
+
+        private static readonly JsonSerializerOptions s_jsonOptions = new JsonSerializerOptions
+        {
+            WriteIndented = true,
+            Converters = { new JsonStringEnumConverter() }
+        };
+
+        private readonly object m_lock = new object();
+
+        private readonly IRobotApi[] m_robotApis;
+
+        private SortedDictionary<int, RobotEntry> m_robots = new SortedDictionary<int, RobotEntry>();
+
+        private SortedDictionary<int, Region> m_regions = new SortedDictionary<int, Region>();
+
+        #endregion
+
+        #region Constructor
+
+        /// <summary>
+        /// Creates the core with the robot modules it can use.
+        /// </summary>
+        /// <param name="robotApis">The robot modules; a robot type's number is the TypeID of the module that serves it.</param>
+        public RoboDirectorCore(IEnumerable<IRobotApi> robotApis)
+        {
+            if (robotApis == null)
+            {
+                throw new ArgumentNullException(nameof(robotApis));
+            }
+
+            m_robotApis = robotApis.ToArray();
+        }
+
+        #endregion
+
+        #region Events
+
+        // The intercom events and UILockChanged never fire here (no intercom server is written);
+        // the robot events are raised by the robot operations.
+#pragma warning disable CS0067
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<bool>> IntercomConnectionStatusChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<Location>> RobotLocationChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<UserTaskStatus>> UserTaskStatusChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<ConnectionStatus>> RobotConnectionStatusChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<int, bool>> ReachabilityRequestResult;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<RobotStatus>> RobotStatusChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<RobotControlState>> RobotControlStateChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<int>> ClientCountChanged;
+
+        /// <inheritdoc/>
+        public event EventHandler<bool> UILockChanged;
+#pragma warning restore CS0067
+
+        /// <inheritdoc/>
+        public event EventHandler<RobotEventArgs<int, bool>> RobotRegionLockStateChanged;
+
+        #endregion
+
+        #region Configuration and licence
+
+        /// <inheritdoc/>
+        public bool IsLicenseValid => License.IsValid();
+
+        /// <inheritdoc/>
+        public Task<string> SaveConfiguration()
+        {
+            return Completed(() =>
+            {
+                ConfigurationFile file;
+                lock (m_lock)
+                {
+                    file = ToConfigurationFile();
+                }
+
+                string path = Path.Combine(Path.GetTempPath(),
+                    "NcRoboDirector2Configuration_" + Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(path, JsonSerializer.Serialize(file, s_jsonOptions));
+                return path;
+            });
+        }
+
+        /// <inheritdoc/>
+        public async Task LoadConfiguration(string path, bool append)
+        {
+            if (path == null)
+            {
+                throw new ArgumentNullException(nameof(path));
+            }
+
+            ConfigurationFile file;
+            try
+            {
+                file = JsonSerializer.Deserialize<ConfigurationFile>(File.ReadAllText(path), s_jsonOptions);
+            }
+            catch (JsonException ex)
+            {
+                throw new ArgumentException("The configuration file is not valid: " + ex.Message, nameof(path), ex);
+            }
+
+            if (file == null)
+            {
+                throw new ArgumentException("The configuration file is empty.", nameof(path));
+            }
+
+            // Everything is read and checked before the store changes.
+            SortedDictionary<int, Region> regions;
+            List<RobotEntry> robots;
+            try
+            {
+                regions = ReadRegions(file);
+                robots = ReadRobots(file, regions);
+            }
+            catch (RobotException ex)
+            {
+                throw new ArgumentException("The configuration file is not consistent: " + ex.Message, nameof(path), ex);
+            }
+
+            if (append == false)
+            {
+                foreach (int id in GetRobotIDs())
+                {
+                    if (GetRobotConnectionStatus(id) != ConnectionStatus.NOT_CONNECTED)
+                    {
+                        await RobotDisconnect(id);
+                    }
+                }
+
+                lock (m_lock)
+                {
+                    m_robots = new SortedDictionary<int, RobotEntry>(robots.ToDictionary(robot => robot.ID));
+                    m_regions = regions;
+                }
+
+                return;
+            }
+
+            lock (m_lock)
+            {
+                foreach (RobotEntry robot in robots)
+                {
+                    CheckHostFree(robot.Parameter.HostName, Configuration.ID_NOT_SET);
+                }
+
+                // The file's regions and robots become new items; the route nodes follow their regions' new IDs.
+                Dictionary<int, int> newRegionIDs = new Dictionary<int, int>();
+                foreach (Region region in regions.Values)
+                {
+                    int newID = NextFreeID(m_regions);
+                    newRegionIDs.Add(region.ID, newID);
+                    region.ID = newID;
+                    m_regions.Add(newID, region);
+                }
+
+                foreach (RobotEntry robot in robots)
+                {
+                    foreach (RouteNode node in robot.Routes.Values.SelectMany(route => route.Nodes))
+                    {
+                        node.Regions = node.Regions.Select(regionID => newRegionIDs[regionID]).ToList();
+                    }
+
+                    robot.ID = NextFreeID(m_robots);
+                    m_robots.Add(robot.ID, robot);
+                }
+            }
+        }
+
+        #endregion
+
+        #region Robots
+
+        /// <inheritdoc/>
+        public Task<int> RobotCreate(RobotType type, TCPConnectionParameter parameter, string description)
+        {
+            return Completed(() =>
+            {
+                CheckConnectionParameter(parameter);
+                lock (m_lock)
+                {
+                    CheckHostFree(parameter.HostName, Configuration.ID_NOT_SET);
+                    int id = NextFreeID(m_robots);
+                    m_robots.Add(id, new RobotEntry(id, type, (TCPConnectionParameter)parameter.Clone(), description));
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public async Task RobotDelete(int id)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+            }
+
+            if (GetRobotConnectionStatus(id) != ConnectionStatus.NOT_CONNECTED)
+            {
+                await RobotDisconnect(id);
+            }
+
+            List<int> freedRegionIDs;
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+                m_robots.Remove(id);
+
+                // A deleted robot holds no region.
+                freedRegionIDs = m_regions.Values.Where(region => region.RobotID == id).Select(region => region.ID).ToList();
+                foreach (int regionID in freedRegionIDs)
+                {
+                    m_regions[regionID].RobotID = Configuration.ID_NOT_SET;
+                }
+            }
+
+            foreach (int regionID in freedRegionIDs)
+            {
+                RobotRegionLockStateChanged?.Invoke(this, new RobotEventArgs<int, bool>(id, regionID, false));
+            }
+        }
+
+        /// <inheritdoc/>
+        public int[] GetRobotIDs()
+        {
+            lock (m_lock)
+            {
+                return m_robots.Keys.ToArray();
+            }
+        }
+
+        /// <inheritdoc/>
+        public RobotType GetRobotType(int id)
+        {
+            lock (m_lock)
+            {
+                return GetRobotEntry(id).Type;
+            }
+        }
+
+        /// <inheritdoc/>
+        public IRobotTypeDescription GetRobotTypeDescription(RobotType type)
+        {
+            return m_robotApis.Select(api => api.GetRobotTypeDescription())
+                .FirstOrDefault(description => description != null && description.TypeID == (int)type);
+        }
+
+        /// <inheritdoc/>
+        public string GetRobotDescription(int id)
+        {
+            lock (m_lock)
+            {
+                return GetRobotEntry(id).Description;
+            }
+        }
+
+        /// <inheritdoc/>
+        public void SetDescription(int id, string description)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id).Description = description;
+            }
+        }
+
+        /// <inheritdoc/>
+        public string GetConnectionParameter(int id)
+        {
+            lock (m_lock)
+            {
+                return GetRobotEntry(id).Parameter.HostName;
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task SetConnectionParameter(int id, TCPConnectionParameter parameter)
+        {
+            return Completed(() =>
+            {
+                CheckConnectionParameter(parameter);
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(id);
+                    CheckHostFree(parameter.HostName, id);
+                    robot.Parameter = (TCPConnectionParameter)parameter.Clone();
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public RobotMovementSettings GetMovementSettings(int robotID)
+        {
+            lock (m_lock)
+            {
+                return (RobotMovementSettings)GetRobotEntry(robotID).MovementSettings.Clone();
+            }
+        }
+
+        /// <inheritdoc/>
+        public void SetMovementSettings(int robotID, RobotMovementSettings settings)
+        {
+            CheckMovementSettings(settings);
+            lock (m_lock)
+            {
+                GetRobotEntry(robotID).MovementSettings = (RobotMovementSettings)settings.Clone();
+            }
+        }
+
+        #endregion
+
+        #region Intercom
+
+        /// <inheritdoc/>
+        public IntercomSettings GetIntercomSettings(int robotID)
+        {
+            lock (m_lock)
+            {
+                IntercomSettings settings = GetRobotEntry(robotID).IntercomSettings;
+                return new IntercomSettings(settings.Name, settings.Port);
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task SetIntercomSettings(int robotID, IntercomSettings settings)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(settings, nameof(settings));
+                lock (m_lock)
+                {
+                    GetRobotEntry(robotID).IntercomSettings = new IntercomSettings(settings.Name, settings.Port);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task StartIntercomServer(int robotID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    GetRobotEntry(robotID);
+                }
+
+                if (License.IsValid() == false)
+                {
+                    throw new InvalidLicenseException("The intercom server needs a valid licence.");
+                }
+
+                // No intercom protocol is written: with a licence there is nothing more to start.
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task StopIntercomServer(int robotID)
+        {
+            return Completed(() =>
+            {
+                // The server never runs, so there is nothing to stop.
+                lock (m_lock)
+                {
+                    GetRobotEntry(robotID);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public bool IsIntercomServerConnectionOpen(int robotID)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(robotID);
+                return false;
+            }
+        }
+
+        /// <inheritdoc/>
+        public int GetClientCount(int robotID)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(robotID);
+                return 0;
+            }
+        }
+
+        /// <inheritdoc/>
+        public IEnumerable<string> GetIntercomClientNames(int robotID)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(robotID);
+                return new string[0];
+            }
+        }
+
+        #endregion
+
+        #region Positions
+
+        /// <inheritdoc/>
+        public Task<int> CreatePosition(int robotID, Position position)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(position, nameof(position));
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    int id = TakeID(robot.Positions, position.ID, "Position");
+                    CheckPosition(robot, position, id);
+                    robot.Positions.Add(id, CopyPosition(position, id));
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Position GetPosition(int robotID, int positionID)
+        {
+            lock (m_lock)
+            {
+                RobotEntry robot = GetRobotEntry(robotID);
+                return ReadPosition(robot, GetPositionEntry(robot, positionID));
+            }
+        }
+
+        /// <inheritdoc/>
+        public ICollection<Position> GetPositions(int robotID)
+        {
+            lock (m_lock)
+            {
+                RobotEntry robot = GetRobotEntry(robotID);
+                return robot.Positions.Values.Select(position => ReadPosition(robot, position)).ToList();
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task UpdatePosition(int robotID, Position position)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(position, nameof(position));
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    GetPositionEntry(robot, position.ID);
+                    CheckPosition(robot, position, position.ID);
+                    robot.Positions[position.ID] = CopyPosition(position, position.ID);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task UpdatePositionID(int robotID, int oldID, int newID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Position position = GetPositionEntry(robot, oldID);
+                    if (newID == oldID)
+                    {
+                        return;
+                    }
+
+                    CheckNewID(robot.Positions, newID, "Position");
+                    robot.Positions.Remove(oldID);
+                    position.ID = newID;
+                    robot.Positions.Add(newID, position);
+
+                    foreach (Position other in robot.Positions.Values.Where(other => other.SafetyID == oldID))
+                    {
+                        other.SafetyID = newID;
+                    }
+
+                    foreach (RouteNode node in robot.Routes.Values.SelectMany(route => route.Nodes).Where(node => node.PositionID == oldID))
+                    {
+                        node.PositionID = newID;
+                    }
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task DeletePosition(int robotID, int positionID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Position position = ReadPosition(robot, GetPositionEntry(robot, positionID));
+
+                    // A position that is still referenced is kept; the caller removes the references first.
+                    if (position.UsedInRouteIDs.Length > 0)
+                    {
+                        throw new ArgumentException($"Position {positionID} is used in the routes {string.Join(", ", position.UsedInRouteIDs)}.");
+                    }
+
+                    if (position.UsedAsSafetyPositionIDs.Length > 0)
+                    {
+                        throw new ArgumentException($"Position {positionID} is the safety position of the positions {string.Join(", ", position.UsedAsSafetyPositionIDs)}.");
+                    }
+
+                    robot.Positions.Remove(positionID);
+                }
+            });
+        }
+
+        #endregion
+
+        #region Groups
+
+        /// <inheritdoc/>
+        public Task<int> CreateGroup(int robotID, Group group)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(group, nameof(group));
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    int id = TakeID(robot.Groups, group.ID, "Group");
+                    robot.Groups.Add(id, new Group { ID = id, Name = group.Name, Description = group.Description });
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Group GetGroup(int robotID, int id)
+        {
+            lock (m_lock)
+            {
+                return CopyGroup(GetGroupEntry(GetRobotEntry(robotID), id));
+            }
+        }
+
+        /// <inheritdoc/>
+        public ICollection<Group> GetGroups(int robotID)
+        {
+            lock (m_lock)
+            {
+                return GetRobotEntry(robotID).Groups.Values.Select(CopyGroup).ToList();
+            }
+        }
+
+        /// <inheritdoc/>
+        public void UpdateGroup(int robotID, Group group)
+        {
+            CheckNotNull(group, nameof(group));
+            lock (m_lock)
+            {
+                Group stored = GetGroupEntry(GetRobotEntry(robotID), group.ID);
+                stored.Name = group.Name;
+                stored.Description = group.Description;
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task DeleteGroup(int robotID, int id)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    GetGroupEntry(robot, id);
+
+                    int[] positionIDs = robot.Positions.Values.Where(position => position.GroupID == id).Select(position => position.ID).ToArray();
+                    if (positionIDs.Length > 0)
+                    {
+                        throw new ArgumentException($"Group {id} holds the positions {string.Join(", ", positionIDs)}.");
+                    }
+
+                    robot.Groups.Remove(id);
+                }
+            });
+        }
+
+        #endregion
+
+        #region Regions
+
+        /// <inheritdoc/>
+        public Task<int> CreateRegion(string name)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(name, nameof(name));
+                lock (m_lock)
+                {
+                    int id = NextFreeID(m_regions);
+                    m_regions.Add(id, new Region { ID = id, Name = name });
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Region GetRegion(int id)
+        {
+            lock (m_lock)
+            {
+                return CopyRegion(GetRegionEntry(id));
+            }
+        }
+
+        /// <inheritdoc/>
+        public ICollection<Region> GetRegions()
+        {
+            lock (m_lock)
+            {
+                return m_regions.Values.Select(CopyRegion).ToList();
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task UpdateRegionName(int id, string name)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(name, nameof(name));
+                lock (m_lock)
+                {
+                    GetRegionEntry(id).Name = name;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task DeleteRegion(int id)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    GetRegionEntry(id);
+                    m_regions.Remove(id);
+
+                    foreach (RouteNode node in m_robots.Values.SelectMany(robot => robot.Routes.Values).SelectMany(route => route.Nodes))
+                    {
+                        node.Regions.Remove(id);
+                    }
+                }
+            });
+        }
+
+        #endregion
+
+        #region Routes
+
+        /// <inheritdoc/>
+        public Task<int> CreateRoute(int robotID, Route route)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(route, nameof(route));
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    int id = TakeID(robot.Routes, route.ID, "Route");
+                    robot.Routes.Add(id, new Route(id, route.Name, route.Description));
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Route GetRoute(int robotID, int id)
+        {
+            lock (m_lock)
+            {
+                Route route = GetRouteEntry(GetRobotEntry(robotID), id);
+                return CopyRoute(route, route.ID);
+            }
+        }
+
+        /// <inheritdoc/>
+        public ICollection<Route> GetRoutes(int robotID)
+        {
+            lock (m_lock)
+            {
+                return GetRobotEntry(robotID).Routes.Values.Select(route => CopyRoute(route, route.ID)).ToList();
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task UpdateRouteDescription(int robotID, int routeID, string name, string description)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    Route route = GetRouteEntry(GetRobotEntry(robotID), routeID);
+                    if (name != null)
+                    {
+                        route.Name = name;
+                    }
+
+                    if (description != null)
+                    {
+                        route.Description = description;
+                    }
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task UpdateRouteID(int robotID, int oldID, int newID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Route route = GetRouteEntry(robot, oldID);
+                    if (newID == oldID)
+                    {
+                        return;
+                    }
+
+                    CheckNewID(robot.Routes, newID, "Route");
+                    robot.Routes.Remove(oldID);
+                    route.ID = newID;
+                    robot.Routes.Add(newID, route);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task<int> DuplicateRoute(int robotID, int routeID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Route route = GetRouteEntry(robot, routeID);
+                    int id = NextFreeID(robot.Routes);
+                    robot.Routes.Add(id, CopyRoute(route, id));
+                    return id;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task DeleteRoute(int robotID, int routeID)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    GetRouteEntry(robot, routeID);
+                    robot.Routes.Remove(routeID);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task<int> AddPositionToRoute(int robotID, int routeID, int positionID, int nodeKey, bool generateIntermediates)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Route route = GetRouteEntry(robot, routeID);
+                    Position position = GetPositionEntry(robot, positionID);
+                    if (nodeKey < 0 || nodeKey > route.Nodes.Count)
+                    {
+                        throw new ArgumentException($"Node key {nodeKey} is out of range 0..{route.Nodes.Count} of route {routeID}.", nameof(nodeKey));
+                    }
+
+                    List<RouteNode> nodes = new List<RouteNode> { NewRouteNode(positionID) };
+                    int key = nodeKey;
+                    if (generateIntermediates && position.SafetyID != Configuration.ID_NOT_SET)
+                    {
+                        nodes.Insert(0, NewRouteNode(position.SafetyID));
+                        nodes.Add(NewRouteNode(position.SafetyID));
+                        key = nodeKey + 1;
+                    }
+
+                    route.Nodes.InsertRange(nodeKey, nodes);
+                    RenumberNodes(route);
+                    return key;
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task RemovePositionFromRoute(int robotID, int routeID, int nodeKey)
+        {
+            return Completed(() =>
+            {
+                lock (m_lock)
+                {
+                    Route route = GetRouteEntry(GetRobotEntry(robotID), routeID);
+                    GetNode(route, nodeKey);
+                    route.Nodes.RemoveAt(nodeKey);
+                    RenumberNodes(route);
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task UpdateRoutePathParameter(int robotID, int routeID, int nodeKey, PathParameter pathParameter)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(pathParameter, nameof(pathParameter));
+                lock (m_lock)
+                {
+                    Route route = GetRouteEntry(GetRobotEntry(robotID), routeID);
+                    GetNode(route, nodeKey).PathParameter = (PathParameter)pathParameter.Clone();
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task AssignRegionToRouteNodes(int regionID, int robotID, int routeID, int[] nodeKeys)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(nodeKeys, nameof(nodeKeys));
+                lock (m_lock)
+                {
+                    foreach (RouteNode node in GetRegionNodes(regionID, robotID, routeID, nodeKeys))
+                    {
+                        if (node.Regions.Contains(regionID) == false)
+                        {
+                            node.Regions.Add(regionID);
+                        }
+                    }
+                }
+            });
+        }
+
+        /// <inheritdoc/>
+        public Task WithdrawRegionFromRouteNodes(int regionID, int robotID, int routeID, int[] nodeKeys)
+        {
+            return Completed(() =>
+            {
+                CheckNotNull(nodeKeys, nameof(nodeKeys));
+                lock (m_lock)
+                {
+                    foreach (RouteNode node in GetRegionNodes(regionID, robotID, routeID, nodeKeys))
+                    {
+                        node.Regions.Remove(regionID);
+                    }
+                }
+            });
+        }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>
+        /// Runs an action and gives its outcome as a completed or faulted task.
+        /// </summary>
+        private static Task Completed(Action action)
+        {
+            try
+            {
+                action();
+                return Task.CompletedTask;
+            }
+            catch (Exception ex)
+            {
+                return Task.FromException(ex);
+            }
+        }
+
+        /// <summary>
+        /// Runs a function and gives its outcome as a completed or faulted task.
+        /// </summary>
+        private static Task<T> Completed<T>(Func<T> function)
+        {
+            try
+            {
+                return Task.FromResult(function());
+            }
+            catch (Exception ex)
+            {
+                return Task.FromException<T>(ex);
+            }
+        }
+
+        private static void CheckNotNull(object value, string name)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(name);
+            }
+        }
+
+        private static void CheckConnectionParameter(TCPConnectionParameter parameter)
+        {
+            CheckNotNull(parameter, nameof(parameter));
+            if (string.IsNullOrEmpty(parameter.HostName))
+            {
+                throw new ArgumentException("The host name is missing.", nameof(parameter));
+            }
+        }
+
+        private static void CheckMovementSettings(RobotMovementSettings settings)
+        {
+            CheckNotNull(settings, nameof(settings));
+            if (settings.ToolOffset == null || settings.ToolOffset.Length != 6)
+            {
+                throw new ArgumentException("The tool offset must hold six values.", nameof(settings));
+            }
+        }
+
+        /// <summary>
+        /// Throws <see cref="RobotConnectionOccupiedException"/> when a robot other than the given one has the host.
+        /// Call under the lock.
+        /// </summary>
+        private void CheckHostFree(string hostName, int robotID)
+        {
+            if (m_robots.Values.Any(robot => robot.ID != robotID &&
+                string.Equals(robot.Parameter.HostName, hostName, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new RobotConnectionOccupiedException($"Another robot already uses the host '{hostName}'.");
+            }
+        }
+
+        /// <summary>
+        /// The next free ID: one above the highest, starting at 1.
+        /// </summary>
+        private static int NextFreeID<T>(IDictionary<int, T> items)
+        {
+            return items.Count == 0 ? 1 : Math.Max(items.Keys.Max() + 1, 1);
+        }
+
+        /// <summary>
+        /// Throws <see cref="ArgumentException"/> unless the ID is a free, non-negative one.
+        /// </summary>
+        private static void CheckNewID<T>(IDictionary<int, T> items, int id, string kind)
+        {
+            if (id < 0)
+            {
+                throw new ArgumentException($"{kind} ID {id} is not valid.");
+            }
+
+            if (items.ContainsKey(id))
+            {
+                throw new ArgumentException($"{kind} ID {id} is already used.");
+            }
+        }
+
+        /// <summary>
+        /// The ID a new item takes: the next free one for <see cref="Configuration.ID_NOT_SET"/>, else the given free one.
+        /// </summary>
+        private static int TakeID<T>(IDictionary<int, T> items, int id, string kind)
+        {
+            if (id == Configuration.ID_NOT_SET)
+            {
+                return NextFreeID(items);
+            }
+
+            CheckNewID(items, id, kind);
+            return id;
+        }
+
+        // The Get...Entry helpers return the stored item or throw; call them under the lock.
+
+        private RobotEntry GetRobotEntry(int robotID)
+        {
+            if (m_robots.TryGetValue(robotID, out RobotEntry robot) == false)
+            {
+                throw new RobotDoesNotExistException(robotID);
+            }
+
+            return robot;
+        }
+
+        private static Position GetPositionEntry(RobotEntry robot, int positionID)
+        {
+            if (robot.Positions.TryGetValue(positionID, out Position position) == false)
+            {
+                throw new PositionDoesNotExistException(positionID);
+            }
+
+            return position;
+        }
+
+        private static Group GetGroupEntry(RobotEntry robot, int groupID)
+        {
+            if (robot.Groups.TryGetValue(groupID, out Group group) == false)
+            {
+                throw new GroupDoesNotExistException(groupID);
+            }
+
+            return group;
+        }
+
+        private static Route GetRouteEntry(RobotEntry robot, int routeID)
+        {
+            if (robot.Routes.TryGetValue(routeID, out Route route) == false)
+            {
+                throw new ArgumentException($"Route {routeID} does not exist.");
+            }
+
+            return route;
+        }
+
+        private Region GetRegionEntry(int regionID)
+        {
+            if (m_regions.TryGetValue(regionID, out Region region) == false)
+            {
+                throw new RegionDoesNotExistException(regionID);
+            }
+
+            return region;
+        }
+
+        private static RouteNode GetNode(Route route, int nodeKey)
+        {
+            if (nodeKey < 0 || nodeKey >= route.Nodes.Count)
+            {
+                throw new ArgumentException($"Node {nodeKey} is not in route {route.ID}.", nameof(nodeKey));
+            }
+
+            return route.Nodes[nodeKey];
+        }
+
+        /// <summary>
+        /// Checks robot, region, route and every key, then returns the nodes. Call under the lock.
+        /// </summary>
+        private List<RouteNode> GetRegionNodes(int regionID, int robotID, int routeID, int[] nodeKeys)
+        {
+            RobotEntry robot = GetRobotEntry(robotID);
+            GetRegionEntry(regionID);
+            Route route = GetRouteEntry(robot, routeID);
+            return nodeKeys.Select(key => GetNode(route, key)).ToList();
+        }
+
+        /// <summary>
+        /// Checks a position's group, safety position and coordinates against the robot's store.
+        /// </summary>
+        private static void CheckPosition(RobotEntry robot, Position position, int id)
+        {
+            if (position.GroupID != Configuration.ID_NOT_SET)
+            {
+                GetGroupEntry(robot, position.GroupID);
+            }
+
+            if (position.SafetyID != Configuration.ID_NOT_SET)
+            {
+                if (position.SafetyID == id)
+                {
+                    throw new ArgumentException($"Position {id} cannot be its own safety position.");
+                }
+
+                GetPositionEntry(robot, position.SafetyID);
+            }
+
+            if (position.PositionInfo != null &&
+                (position.PositionInfo.CoordinatesToolSpace?.Length != 6 || position.PositionInfo.CoordinatesJointSpace == null))
+            {
+                throw new ArgumentException("The coordinates must hold six tool space values and the joint values.");
+            }
+        }
+
+        private static Position CopyPosition(Position position, int id)
+        {
+            return new Position
+            {
+                ID = id,
+                Name = position.Name,
+                GroupID = position.GroupID,
+                SafetyID = position.SafetyID,
+                PositionInfo = (PositionInfo)position.PositionInfo?.Clone(),
+                PositionType = position.PositionType
+            };
+        }
+
+        /// <summary>
+        /// A copy of a stored position with its references computed.
+        /// </summary>
+        private static Position ReadPosition(RobotEntry robot, Position position)
+        {
+            Position copy = CopyPosition(position, position.ID);
+            copy.UsedInRouteIDs = robot.Routes.Values
+                .Where(route => route.Nodes.Any(node => node.PositionID == position.ID))
+                .Select(route => route.ID).ToArray();
+            copy.UsedAsSafetyPositionIDs = robot.Positions.Values
+                .Where(other => other.SafetyID == position.ID)
+                .Select(other => other.ID).ToArray();
+            return copy;
+        }
+
+        private static Group CopyGroup(Group group)
+        {
+            return new Group { ID = group.ID, Name = group.Name, Description = group.Description };
+        }
+
+        private static Region CopyRegion(Region region)
+        {
+            return new Region { ID = region.ID, Name = region.Name, RobotID = region.RobotID };
+        }
+
+        private static Route CopyRoute(Route route, int id)
+        {
+            Route copy = new Route(id, route.Name, route.Description);
+            copy.Nodes.AddRange(route.Nodes.Select(node => new RouteNode
+            {
+                Key = node.Key,
+                PositionID = node.PositionID,
+                PathParameter = (PathParameter)node.PathParameter?.Clone(),
+                Regions = new List<int>(node.Regions)
+            }));
+            return copy;
+        }
+
+        private static RouteNode NewRouteNode(int positionID)
+        {
+            return new RouteNode { PositionID = positionID, PathParameter = new PathParameter() };
+        }
+
+        private static void RenumberNodes(Route route)
+        {
+            for (int i = 0; i < route.Nodes.Count; i++)
+            {
+                route.Nodes[i].Key = i;
+            }
+        }
+
+        /// <summary>
+        /// The store as configuration file data. Call under the lock.
+        /// </summary>
+        private ConfigurationFile ToConfigurationFile()
+        {
+            ConfigurationFile file = new ConfigurationFile();
+            file.Regions.AddRange(m_regions.Values.Select(region => new ConfigurationFile.RegionData { ID = region.ID, Name = region.Name }));
+            foreach (RobotEntry robot in m_robots.Values)
+            {
+                ConfigurationFile.RobotData robotData = new ConfigurationFile.RobotData
+                {
+                    ID = robot.ID,
+                    Type = robot.Type,
+                    HostName = robot.Parameter.HostName,
+                    Description = robot.Description,
+                    MovementSettings = (RobotMovementSettings)robot.MovementSettings.Clone(),
+                    IntercomSettings = new ConfigurationFile.IntercomData { Name = robot.IntercomSettings.Name, Port = robot.IntercomSettings.Port }
+                };
+                robotData.Groups.AddRange(robot.Groups.Values.Select(group => new ConfigurationFile.GroupData
+                {
+                    ID = group.ID,
+                    Name = group.Name,
+                    Description = group.Description
+                }));
+                robotData.Positions.AddRange(robot.Positions.Values.Select(position => new ConfigurationFile.PositionData
+                {
+                    ID = position.ID,
+                    Name = position.Name,
+                    GroupID = position.GroupID,
+                    SafetyID = position.SafetyID,
+                    PositionType = position.PositionType,
+                    PositionInfo = position.PositionInfo == null ? null : new ConfigurationFile.PositionInfoData
+                    {
+                        CoordinatesToolSpace = (double[])position.PositionInfo.CoordinatesToolSpace?.Clone(),
+                        CoordinatesJointSpace = (double[])position.PositionInfo.CoordinatesJointSpace?.Clone(),
+                        PreferredComparison = position.PositionInfo.PreferredComparison
+                    }
+                }));
+                robotData.Routes.AddRange(robot.Routes.Values.Select(route => new ConfigurationFile.RouteData
+                {
+                    ID = route.ID,
+                    Name = route.Name,
+                    Description = route.Description,
+                    Nodes = route.Nodes.Select(node => new ConfigurationFile.RouteNodeData
+                    {
+                        PositionID = node.PositionID,
+                        PathParameter = (PathParameter)node.PathParameter?.Clone(),
+                        Regions = new List<int>(node.Regions)
+                    }).ToList()
+                }));
+                file.Robots.Add(robotData);
+            }
+
+            return file;
+        }
+
+        /// <summary>
+        /// Reads the regions of a configuration file; all are free.
+        /// </summary>
+        private static SortedDictionary<int, Region> ReadRegions(ConfigurationFile file)
+        {
+            SortedDictionary<int, Region> regions = new SortedDictionary<int, Region>();
+            foreach (ConfigurationFile.RegionData regionData in file.Regions ?? new List<ConfigurationFile.RegionData>())
+            {
+                CheckNotNull(regionData, "region");
+                CheckNewID(regions, regionData.ID, "Region");
+                regions.Add(regionData.ID, new Region { ID = regionData.ID, Name = regionData.Name ?? string.Empty });
+            }
+
+            return regions;
+        }
+
+        /// <summary>
+        /// Reads the robots of a configuration file with their positions, groups and routes and
+        /// checks every reference; the route nodes' regions refer to the file's regions.
+        /// </summary>
+        private static List<RobotEntry> ReadRobots(ConfigurationFile file, SortedDictionary<int, Region> regions)
+        {
+            Dictionary<int, RobotEntry> robots = new Dictionary<int, RobotEntry>();
+            foreach (ConfigurationFile.RobotData robotData in file.Robots ?? new List<ConfigurationFile.RobotData>())
+            {
+                CheckNotNull(robotData, "robot");
+                CheckNewID(robots, robotData.ID, "Robot");
+                TCPConnectionParameter parameter = new TCPConnectionParameter(robotData.HostName);
+                CheckConnectionParameter(parameter);
+                if (robots.Values.Any(robot => string.Equals(robot.Parameter.HostName, parameter.HostName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new ArgumentException($"Two robots use the host '{parameter.HostName}'.");
+                }
+
+                RobotEntry entry = new RobotEntry(robotData.ID, robotData.Type, parameter, robotData.Description);
+                if (robotData.MovementSettings != null)
+                {
+                    CheckMovementSettings(robotData.MovementSettings);
+                    entry.MovementSettings = robotData.MovementSettings;
+                }
+
+                if (robotData.IntercomSettings != null)
+                {
+                    entry.IntercomSettings = new IntercomSettings(robotData.IntercomSettings.Name, robotData.IntercomSettings.Port);
+                }
+
+                foreach (ConfigurationFile.GroupData groupData in robotData.Groups ?? new List<ConfigurationFile.GroupData>())
+                {
+                    CheckNotNull(groupData, "group");
+                    CheckNewID(entry.Groups, groupData.ID, "Group");
+                    entry.Groups.Add(groupData.ID, new Group { ID = groupData.ID, Name = groupData.Name, Description = groupData.Description });
+                }
+
+                List<ConfigurationFile.PositionData> positions = robotData.Positions ?? new List<ConfigurationFile.PositionData>();
+                foreach (ConfigurationFile.PositionData positionData in positions)
+                {
+                    CheckNotNull(positionData, "position");
+                    CheckNewID(entry.Positions, positionData.ID, "Position");
+                    ConfigurationFile.PositionInfoData info = positionData.PositionInfo;
+                    entry.Positions.Add(positionData.ID, new Position
+                    {
+                        ID = positionData.ID,
+                        Name = positionData.Name,
+                        GroupID = positionData.GroupID,
+                        SafetyID = positionData.SafetyID,
+                        PositionType = positionData.PositionType,
+                        PositionInfo = info == null ? null :
+                            new PositionInfo(info.CoordinatesToolSpace, info.CoordinatesJointSpace, info.PreferredComparison)
+                    });
+                }
+
+                // References are checked once every position is in.
+                foreach (Position position in entry.Positions.Values)
+                {
+                    CheckPosition(entry, position, position.ID);
+                }
+
+                foreach (ConfigurationFile.RouteData routeData in robotData.Routes ?? new List<ConfigurationFile.RouteData>())
+                {
+                    CheckNotNull(routeData, "route");
+                    CheckNewID(entry.Routes, routeData.ID, "Route");
+                    Route route = new Route(routeData.ID, routeData.Name, routeData.Description);
+                    foreach (ConfigurationFile.RouteNodeData nodeData in routeData.Nodes ?? new List<ConfigurationFile.RouteNodeData>())
+                    {
+                        CheckNotNull(nodeData, "route node");
+                        GetPositionEntry(entry, nodeData.PositionID);
+                        List<int> nodeRegions = nodeData.Regions ?? new List<int>();
+                        foreach (int regionID in nodeRegions.Where(regionID => regions.ContainsKey(regionID) == false))
+                        {
+                            throw new RegionDoesNotExistException(regionID);
+                        }
+
+                        route.Nodes.Add(new RouteNode
+                        {
+                            PositionID = nodeData.PositionID,
+                            PathParameter = nodeData.PathParameter ?? new PathParameter(),
+                            Regions = nodeRegions.Distinct().ToList()
+                        });
+                    }
+
+                    RenumberNodes(route);
+                    entry.Routes.Add(route.ID, route);
+                }
+
+                robots.Add(entry.ID, entry);
+            }
+
+            return robots.Values.ToList();
+        }
+
+        #endregion
+
+        #region RobotEntry
+
+        /// <summary>
+        /// Everything the core keeps about one robot. The robot operations add their runtime
+        /// state (connection, status updater, command queue, status, location) here.
+        /// </summary>
+        private class RobotEntry
+        {
+            public RobotEntry(int id, RobotType type, TCPConnectionParameter parameter, string description)
+            {
+                ID = id;
+                Type = type;
+                Parameter = parameter;
+                Description = description;
+            }
+
+            public int ID { get; set; }
+
+            public RobotType Type { get; set; }
+
+            public TCPConnectionParameter Parameter { get; set; }
+
+            public string Description { get; set; }
+
+            public RobotMovementSettings MovementSettings { get; set; } = new RobotMovementSettings();
+
+            public IntercomSettings IntercomSettings { get; set; } = new IntercomSettings(string.Empty, 0);
+
+            public SortedDictionary<int, Position> Positions { get; } = new SortedDictionary<int, Position>();
+
+            public SortedDictionary<int, Group> Groups { get; } = new SortedDictionary<int, Group>();
+
+            public SortedDictionary<int, Route> Routes { get; } = new SortedDictionary<int, Route>();
+        }
+
+        #endregion
+
+        #region Robot operations
+
+        /// <inheritdoc/>
+        public Task RobotConnect(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task RobotDisconnect(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public ConnectionStatus GetRobotConnectionStatus(int id)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+                return ConnectionStatus.NOT_CONNECTED;
+            }
+        }
+
+        /// <inheritdoc/>
+        public RobotStatus GetRobotStatus(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public RobotControlState GetRobotControlState(int id)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+                return RobotControlState.Remote;
+            }
+        }
+
+        /// <inheritdoc/>
+        public UserTaskStatus GetUserTaskStatus(int id)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+                return UserTaskStatus.Idle;
+            }
+        }
+
+        /// <inheritdoc/>
+        public Location GetRobotLocation(int id)
+        {
+            lock (m_lock)
+            {
+                GetRobotEntry(id);
+                return new Location();
+            }
+        }
+
+        /// <inheritdoc/>
+        public Task RobotPowerOn(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task RobotStop(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task SetRelativeSpeed(int id, int value)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task MoveInToolCoordinates(int id, ToolMovementInfo movementInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task MoveInJointCoordinates(int id, JointMovementInfo movementInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task MoveToPosition(int id, int positionID, bool useSafetyPositions)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task CheckPositionsReachable(int id, int[] positionIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task AssignRobotLocation(int robotID, int positionID, int routeID, int nodeKey)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task MoveRouteToPosition(int robotID, int routeID, int nodeKey)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
+        public Task MoveRouteDirectlyToPosition(int robotID, int routeID, int nodeKey, bool useSafetyPositions)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+    }
+}
