@@ -1366,6 +1366,36 @@ namespace NcRoboDirector2.Core
             public SortedDictionary<int, Group> Groups { get; } = new SortedDictionary<int, Group>();
 
             public SortedDictionary<int, Route> Routes { get; } = new SortedDictionary<int, Route>();
+
+            public IRobotApi Api { get; set; }
+
+            public IRobotConnection Connection { get; set; }
+
+            public RobotStatusUpdater StatusUpdater { get; set; }
+
+            public RobotCommandQueue Queue { get; set; }
+
+            public ConnectionStatus ConnectionStatus { get; set; }
+
+            /// <summary>
+            /// The last status raised, as JSON, to raise only changes.
+            /// </summary>
+            public string StatusJson { get; set; }
+
+            public RobotControlState ControlState { get; set; }
+
+            public Location Location { get; set; } = new Location();
+
+            public ARobotCommand LastCommand { get; set; }
+
+            public UserTaskStatus TaskStatus { get; set; }
+
+            /// <summary>
+            /// The route node the last route move reached.
+            /// </summary>
+            public int RouteID { get; set; } = Configuration.ID_NOT_SET;
+
+            public int RouteNodeKey { get; set; } = Configuration.ID_NOT_SET;
         }
 
         #endregion
@@ -1375,13 +1405,88 @@ namespace NcRoboDirector2.Core
         /// <inheritdoc/>
         public Task RobotConnect(int id)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot;
+                lock (m_lock)
+                {
+                    robot = GetRobotEntry(id);
+                    if (robot.Connection != null)
+                    {
+                        return;
+                    }
+
+                    CheckHostFree(robot.Parameter.HostName, id);
+                    IRobotApi api = m_robotApis.FirstOrDefault(module => module.GetRobotTypeDescription().TypeID == (int)robot.Type)
+                        ?? throw new RobotConnectionException($"No robot module serves the robot type {robot.Type}.");
+                    try
+                    {
+                        robot.StatusUpdater = (RobotStatusUpdater)Activator.CreateInstance(api.GetRobotStatusUpdaterClass());
+                        robot.Connection = api.GetRobotConnectionObject((ConnectionParameter)robot.Parameter.Clone());
+                    }
+                    catch (Exception ex)
+                    {
+                        robot.Connection = null;
+                        throw new RobotConnectionException(ex.Message);
+                    }
+
+                    robot.Api = api;
+                    robot.Queue = new RobotCommandQueue(robot.StatusUpdater, robot.Connection);
+                    robot.StatusUpdater.SubscribeConnection(robot.Connection);
+                    robot.StatusUpdater.StatusChanged += (sender, status) => OnRobotStatusChanged(robot, sender, status);
+                    robot.Connection.ConnectionStatusChanged += (sender, status) => OnRobotConnectionStatusChanged(robot, sender, status);
+                }
+
+                try
+                {
+                    robot.Connection.Connect();
+                }
+                catch (Exception ex)
+                {
+                    throw new RobotConnectionException(ex.Message);
+                }
+            });
         }
 
         /// <inheritdoc/>
         public Task RobotDisconnect(int id)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot;
+                lock (m_lock)
+                {
+                    robot = GetRobotEntry(id);
+                    if (robot.Connection == null)
+                    {
+                        throw new InvalidConnectionException($"Robot {id} is not connected.");
+                    }
+                }
+
+                IRobotConnection connection = robot.Connection;
+                robot.Queue.Dispose();
+                try
+                {
+                    connection.Disconnect();
+                }
+                catch (Exception ex)
+                {
+                    throw new RobotConnectionException(ex.Message);
+                }
+
+                robot.StatusUpdater.UnsubscribeConnection(connection);
+                lock (m_lock)
+                {
+                    robot.Connection = null;
+                    robot.StatusUpdater = null;
+                    robot.Queue = null;
+                    robot.ControlState = RobotControlState.Remote;
+                    robot.Location = new Location();
+                    robot.StatusJson = null;
+                }
+                connection.Dispose();
+                OnRobotConnectionStatusChanged(robot, null, ConnectionStatus.NOT_CONNECTED);
+            });
         }
 
         /// <inheritdoc/>
@@ -1389,15 +1494,17 @@ namespace NcRoboDirector2.Core
         {
             lock (m_lock)
             {
-                GetRobotEntry(id);
-                return ConnectionStatus.NOT_CONNECTED;
+                return GetRobotEntry(id).Connection?.ConnectionStatus ?? ConnectionStatus.NOT_CONNECTED;
             }
         }
 
         /// <inheritdoc/>
         public RobotStatus GetRobotStatus(int id)
         {
-            throw new NotImplementedException();
+            lock (m_lock)
+            {
+                return (RobotStatus)GetRobotEntry(id).StatusUpdater?.Status.Clone() ?? new RobotStatus();
+            }
         }
 
         /// <inheritdoc/>
@@ -1405,8 +1512,7 @@ namespace NcRoboDirector2.Core
         {
             lock (m_lock)
             {
-                GetRobotEntry(id);
-                return RobotControlState.Remote;
+                return ControlStateOf(GetRobotEntry(id).StatusUpdater?.Status);
             }
         }
 
@@ -1415,8 +1521,7 @@ namespace NcRoboDirector2.Core
         {
             lock (m_lock)
             {
-                GetRobotEntry(id);
-                return UserTaskStatus.Idle;
+                return GetRobotEntry(id).TaskStatus;
             }
         }
 
@@ -1425,69 +1530,428 @@ namespace NcRoboDirector2.Core
         {
             lock (m_lock)
             {
-                GetRobotEntry(id);
-                return new Location();
+                RobotEntry robot = GetRobotEntry(id);
+                return FindLocation(robot, robot.StatusUpdater?.Status);
             }
         }
 
         /// <inheritdoc/>
         public Task RobotPowerOn(int id)
         {
-            throw new NotImplementedException();
+            return Completed(() => Run(GetConnectedRobot(id, false), RobotCommandTypeInfo.PowerOn, new Dictionary<string, object>()));
         }
 
         /// <inheritdoc/>
         public Task RobotStop(int id)
         {
-            throw new NotImplementedException();
+            return Completed(() => Run(GetConnectedRobot(id, false), RobotCommandTypeInfo.MoveReset, new Dictionary<string, object>()));
         }
 
         /// <inheritdoc/>
         public Task SetRelativeSpeed(int id, int value)
         {
-            throw new NotImplementedException();
+            return Completed(() => Run(GetConnectedRobot(id, false), RobotCommandTypeInfo.JoggingSetSpeed, new Dictionary<string, object> { ["speedValue"] = value }));
         }
 
         /// <inheritdoc/>
         public Task MoveInToolCoordinates(int id, ToolMovementInfo movementInfo)
         {
-            throw new NotImplementedException();
+            return Completed(() => Run(GetConnectedRobot(id, true), RobotCommandTypeInfo.JoggingToolCoordinates, new Dictionary<string, object> { ["toolMovement"] = movementInfo }));
         }
 
         /// <inheritdoc/>
         public Task MoveInJointCoordinates(int id, JointMovementInfo movementInfo)
         {
-            throw new NotImplementedException();
+            return Completed(() => Run(GetConnectedRobot(id, true), RobotCommandTypeInfo.JoggingJointSpace, new Dictionary<string, object> { ["jointMovement"] = movementInfo }));
         }
 
         /// <inheritdoc/>
         public Task MoveToPosition(int id, int positionID, bool useSafetyPositions)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot = GetConnectedRobot(id, true);
+                List<PositionInfo> path;
+                lock (m_lock)
+                {
+                    path = PathTo(robot, GetPositionEntry(robot, positionID), useSafetyPositions);
+                }
+                Move(robot, path, null, null);
+            });
         }
 
         /// <inheritdoc/>
         public Task CheckPositionsReachable(int id, int[] positionIDs)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot = GetConnectedRobot(id, false);
+                List<Position> positions;
+                lock (m_lock)
+                {
+                    positions = (positionIDs ?? new int[0]).Select(positionID => GetPositionEntry(robot, positionID)).ToList();
+                    PathTo(robot, null, false, positions);
+                }
+
+                foreach (Position position in positions)
+                {
+                    ARobotCommand command = robot.Api.GetCommand(RobotCommandTypeInfo.CheckPositionReachable, new Dictionary<string, object>
+                    {
+                        ["positionInfo"] = position.PositionInfo.Clone(),
+                        ["movementSettings"] = robot.MovementSettings.Clone()
+                    });
+                    Run(robot, command).ContinueWith(_ =>
+                        ReachabilityRequestResult?.Invoke(this, new RobotEventArgs<int, bool>(id, position.ID, command.Result as bool? == true)), TaskScheduler.Default);
+                }
+            });
         }
 
         /// <inheritdoc/>
         public Task AssignRobotLocation(int robotID, int positionID, int routeID, int nodeKey)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot = GetConnectedRobot(robotID, false);
+                lock (m_lock)
+                {
+                    Position position = GetPositionEntry(robot, positionID);
+                    if (routeID != Configuration.ID_NOT_SET && GetNode(GetRouteEntry(robot, routeID), nodeKey).PositionID != positionID)
+                    {
+                        throw new ArgumentException($"Node {nodeKey} of route {routeID} is not position {positionID}.");
+                    }
+
+                    PositionInfo live = robot.StatusUpdater.Status.PositionInfo
+                        ?? throw new RobotNotConnectedException($"Robot {robotID} has not reported its position yet.");
+                    position.PositionInfo = new PositionInfo((double[])live.CoordinatesToolSpace.Clone(), (double[])live.CoordinatesJointSpace.Clone(),
+                        position.PositionInfo?.PreferredComparison ?? PositionInfo.Comparison.LowestTcpDistance);
+                    if (routeID != Configuration.ID_NOT_SET)
+                    {
+                        robot.RouteID = routeID;
+                        robot.RouteNodeKey = nodeKey;
+                    }
+                }
+            });
         }
 
         /// <inheritdoc/>
         public Task MoveRouteToPosition(int robotID, int routeID, int nodeKey)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot = GetConnectedRobot(robotID, true);
+                RouteNode target;
+                List<PositionInfo> path;
+                List<int> taken;
+                lock (m_lock)
+                {
+                    Route route = GetRouteEntry(robot, routeID);
+                    target = GetNode(route, nodeKey);
+                    int start = CurrentNodeKey(robot, route);
+                    if (start == Configuration.ID_NOT_SET)
+                    {
+                        throw new UserOperationNotAllowedException($"Robot {robotID} is not at a node of route {routeID}.");
+                    }
+
+                    // The nodes after the start up to the target, in the order the robot passes them.
+                    List<RouteNode> nodes = start <= nodeKey
+                        ? route.Nodes.Skip(start + 1).Take(nodeKey - start).ToList()
+                        : route.Nodes.Skip(nodeKey).Take(start - nodeKey).Reverse().ToList();
+                    if (nodes.Count == 0)
+                    {
+                        return;
+                    }
+                    path = PathTo(robot, null, false, nodes.Select(node => GetPositionEntry(robot, node.PositionID)));
+                    taken = TakeRegions(robot, nodes.SelectMany(node => node.Regions));
+                }
+                RaiseRegionLockStates(robotID, taken, true);
+                Move(robot, path, target.PathParameter, () => Arrived(robot, routeID, nodeKey, target.Regions));
+            });
         }
 
         /// <inheritdoc/>
         public Task MoveRouteDirectlyToPosition(int robotID, int routeID, int nodeKey, bool useSafetyPositions)
         {
-            throw new NotImplementedException();
+            return Completed(() =>
+            {
+                RobotEntry robot = GetConnectedRobot(robotID, true);
+                RouteNode target;
+                List<PositionInfo> path;
+                List<int> taken;
+                lock (m_lock)
+                {
+                    target = GetNode(GetRouteEntry(robot, routeID), nodeKey);
+                    path = PathTo(robot, GetPositionEntry(robot, target.PositionID), useSafetyPositions);
+                    taken = TakeRegions(robot, target.Regions);
+                }
+                RaiseRegionLockStates(robotID, taken, true);
+                Move(robot, path, target.PathParameter, () => Arrived(robot, routeID, nodeKey, target.Regions));
+            });
+        }
+
+        /// <summary>
+        /// The robot, which must be connected and, for motion, in remote control.
+        /// </summary>
+        private RobotEntry GetConnectedRobot(int id, bool motion)
+        {
+            lock (m_lock)
+            {
+                RobotEntry robot = GetRobotEntry(id);
+                if (robot.Connection?.ConnectionStatus != ConnectionStatus.CONNECTED)
+                {
+                    throw new RobotNotConnectedException($"Robot {id} is not connected.");
+                }
+
+                if (motion && ControlStateOf(robot.StatusUpdater.Status) == RobotControlState.Local)
+                {
+                    throw new UserOperationNotAllowedException($"Robot {id} is not in remote control.");
+                }
+
+                return robot;
+            }
+        }
+
+        /// <summary>
+        /// Builds the command with the robot's module and queues it.
+        /// </summary>
+        private Task<bool> Run(RobotEntry robot, RobotCommandTypeInfo type, Dictionary<string, object> args)
+        {
+            return Run(robot, robot.Api.GetCommand(type, args));
+        }
+
+        /// <summary>
+        /// Queues the command; the robot's user task status follows its last command.
+        /// </summary>
+        private Task<bool> Run(RobotEntry robot, ARobotCommand command)
+        {
+            command.RobotID = robot.ID;
+            lock (m_lock)
+            {
+                robot.LastCommand = command;
+            }
+            SetTaskStatus(robot, command, UserTaskStatus.Running);
+            return robot.Queue.Enqueue(command).ContinueWith(succeeded =>
+            {
+                SetTaskStatus(robot, command, command.CancellationRequested ? UserTaskStatus.Cancelled
+                    : succeeded.Result ? UserTaskStatus.Finished : UserTaskStatus.Failed);
+                return succeeded.Result;
+            }, TaskScheduler.Default);
+        }
+
+        private void SetTaskStatus(RobotEntry robot, ARobotCommand command, UserTaskStatus status)
+        {
+            lock (m_lock)
+            {
+                if (robot.LastCommand != command || robot.TaskStatus == status)
+                {
+                    return;
+                }
+                robot.TaskStatus = status;
+            }
+            UserTaskStatusChanged?.Invoke(this, new RobotEventArgs<UserTaskStatus>(robot.ID, status));
+        }
+
+        /// <summary>
+        /// Moves over the positions; after a successful move, arrived runs.
+        /// </summary>
+        private void Move(RobotEntry robot, List<PositionInfo> path, PathParameter pathParameter, Action arrived)
+        {
+            var args = new Dictionary<string, object>
+            {
+                ["pathParameter"] = pathParameter?.Clone(),
+                ["movementSettings"] = robot.MovementSettings.Clone()
+            };
+            RobotCommandTypeInfo type = RobotCommandTypeInfo.MovePath;
+            if (path.Count == 1)
+            {
+                type = RobotCommandTypeInfo.MovePTP;
+                args["positionInfo"] = path[0];
+            }
+            else
+            {
+                args["positionInfos"] = path;
+            }
+
+            Run(robot, type, args).ContinueWith(succeeded =>
+            {
+                if (succeeded.Result)
+                {
+                    arrived?.Invoke();
+                }
+            }, TaskScheduler.Default);
+        }
+
+        /// <summary>
+        /// The coordinates to move over to the target: with safety positions, first the safety
+        /// position of the position the robot is at, then the target's. Call under the lock.
+        /// </summary>
+        private List<PositionInfo> PathTo(RobotEntry robot, Position target, bool useSafetyPositions, IEnumerable<Position> positions = null)
+        {
+            var path = new List<Position>(positions ?? new Position[0]);
+            if (useSafetyPositions)
+            {
+                int currentID = FindLocation(robot, robot.StatusUpdater.Status).PositionID;
+                if (robot.Positions.TryGetValue(currentID, out Position current) && robot.Positions.TryGetValue(current.SafetyID, out Position safety))
+                {
+                    path.Add(safety);
+                }
+                if (robot.Positions.TryGetValue(target.SafetyID, out safety) && !path.Contains(safety))
+                {
+                    path.Add(safety);
+                }
+            }
+            if (target != null)
+            {
+                path.Add(target);
+            }
+
+            Position missing = path.FirstOrDefault(position => position.PositionInfo == null);
+            if (missing != null)
+            {
+                throw new ArgumentException($"Position {missing.ID} has no coordinates.");
+            }
+            return path.Select(position => (PositionInfo)position.PositionInfo.Clone()).ToList();
+        }
+
+        /// <summary>
+        /// The key of the route node the robot is at, or ID_NOT_SET. Call under the lock.
+        /// </summary>
+        private int CurrentNodeKey(RobotEntry robot, Route route)
+        {
+            Location location = FindLocation(robot, robot.StatusUpdater.Status);
+            if (location.RouteID == route.ID)
+            {
+                return location.RouteNodeKey;
+            }
+            RouteNode node = route.Nodes.FirstOrDefault(n => n.PositionID == location.PositionID);
+            return node?.Key ?? Configuration.ID_NOT_SET;
+        }
+
+        /// <summary>
+        /// Takes the regions for the robot. Call under the lock.
+        /// </summary>
+        /// <returns>The regions it did not hold before.</returns>
+        private List<int> TakeRegions(RobotEntry robot, IEnumerable<int> regionIDs)
+        {
+            List<Region> regions = regionIDs.Distinct().Select(GetRegionEntry).Where(region => region.RobotID != robot.ID).ToList();
+            Region held = regions.FirstOrDefault(region => region.RobotID != Configuration.ID_NOT_SET);
+            if (held != null)
+            {
+                throw new UserOperationNotAllowedException($"Region {held.ID} is held by robot {held.RobotID}.");
+            }
+            regions.ForEach(region => region.RobotID = robot.ID);
+            return regions.Select(region => region.ID).ToList();
+        }
+
+        /// <summary>
+        /// The robot reached a route node: it is at that node and frees the regions the node does not have.
+        /// </summary>
+        private void Arrived(RobotEntry robot, int routeID, int nodeKey, List<int> nodeRegions)
+        {
+            List<int> freed;
+            lock (m_lock)
+            {
+                robot.RouteID = routeID;
+                robot.RouteNodeKey = nodeKey;
+                freed = m_regions.Values.Where(region => region.RobotID == robot.ID && !nodeRegions.Contains(region.ID)).Select(region => region.ID).ToList();
+                freed.ForEach(regionID => m_regions[regionID].RobotID = Configuration.ID_NOT_SET);
+            }
+            RaiseRegionLockStates(robot.ID, freed, false);
+        }
+
+        private void RaiseRegionLockStates(int robotID, List<int> regionIDs, bool locked)
+        {
+            foreach (int regionID in regionIDs)
+            {
+                RobotRegionLockStateChanged?.Invoke(this, new RobotEventArgs<int, bool>(robotID, regionID, locked));
+            }
+        }
+
+        private static RobotControlState ControlStateOf(RobotStatus status)
+        {
+            return status?.RobotMode == RobotMode.LOCKED ? RobotControlState.Local : RobotControlState.Remote;
+        }
+
+        /// <summary>
+        /// Where the robot is: the first stored position that equals the live position, and the
+        /// route node the last route move reached while the robot is still there. Call under the lock.
+        /// </summary>
+        private static Location FindLocation(RobotEntry robot, RobotStatus status)
+        {
+            var location = new Location();
+            PositionInfo live = (PositionInfo)status?.PositionInfo?.Clone();
+            if (live == null)
+            {
+                return location;
+            }
+
+            RobotMovementSettings settings = robot.MovementSettings;
+            live.SetPreferredComparison(settings.UseToolSpaceCoordinates, false);
+            Position position = robot.Positions.Values.FirstOrDefault(p => PositionInfo.PreferenceEquals(live, p.PositionInfo, settings.ToleranceJointRad, settings.ToleranceTool, false));
+            if (position == null)
+            {
+                return location;
+            }
+
+            location.PositionID = position.ID;
+            location.Safe = true;
+            if (robot.Routes.TryGetValue(robot.RouteID, out Route route) && robot.RouteNodeKey < route.Nodes.Count
+                && route.Nodes[robot.RouteNodeKey].PositionID == position.ID)
+            {
+                location.RouteID = robot.RouteID;
+                location.RouteNodeKey = robot.RouteNodeKey;
+            }
+            return location;
+        }
+
+        private void OnRobotConnectionStatusChanged(RobotEntry robot, object sender, ConnectionStatus status)
+        {
+            lock (m_lock)
+            {
+                if ((sender != null && sender != robot.Connection) || robot.ConnectionStatus == status)
+                {
+                    return;
+                }
+                robot.ConnectionStatus = status;
+            }
+            RobotConnectionStatusChanged?.Invoke(this, new RobotEventArgs<ConnectionStatus>(robot.ID, status));
+        }
+
+        /// <summary>
+        /// Raises the status, control state and location events whose value changed.
+        /// </summary>
+        private void OnRobotStatusChanged(RobotEntry robot, object sender, RobotStatus status)
+        {
+            string json = JsonSerializer.Serialize(status);
+            bool statusChanged, controlStateChanged, locationChanged;
+            RobotControlState controlState = ControlStateOf(status);
+            Location location;
+            lock (m_lock)
+            {
+                if (sender != robot.StatusUpdater)
+                {
+                    return;
+                }
+                statusChanged = robot.StatusJson != json;
+                robot.StatusJson = json;
+                controlStateChanged = robot.ControlState != controlState;
+                robot.ControlState = controlState;
+                location = FindLocation(robot, status);
+                locationChanged = JsonSerializer.Serialize(location) != JsonSerializer.Serialize(robot.Location);
+                robot.Location = location;
+            }
+
+            if (statusChanged)
+            {
+                RobotStatusChanged?.Invoke(this, new RobotEventArgs<RobotStatus>(robot.ID, status));
+            }
+            if (controlStateChanged)
+            {
+                RobotControlStateChanged?.Invoke(this, new RobotEventArgs<RobotControlState>(robot.ID, controlState));
+            }
+            if (locationChanged)
+            {
+                RobotLocationChanged?.Invoke(this, new RobotEventArgs<Location>(robot.ID, location));
+            }
         }
 
         #endregion

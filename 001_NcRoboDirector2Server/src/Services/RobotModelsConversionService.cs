@@ -42,28 +42,28 @@ namespace NcRoboDirector2.Server.Services
         {
             // Defaults are used when an enum value has no case: unknown axis moves X, unknown
             // direction is Positive.
-            ToolMovement toolMovement = ToolMovement.X;
+            ToolMovement toolMovement = ToolMovement.TranslateX;
             ToolMovementInfo.ToolDirection toolDirection = ToolMovementInfo.ToolDirection.Positive;
 
             switch (axis)
             {
                 case TcpAxis.X:
-                    toolMovement = ToolMovement.X;
+                    toolMovement = ToolMovement.TranslateX;
                     break;
                 case TcpAxis.Y:
-                    toolMovement = ToolMovement.Y;
+                    toolMovement = ToolMovement.TranslateY;
                     break;
                 case TcpAxis.Z:
-                    toolMovement = ToolMovement.Z;
+                    toolMovement = ToolMovement.TranslateZ;
                     break;
                 case TcpAxis.RX:
-                    toolMovement = ToolMovement.Rx;
+                    toolMovement = ToolMovement.RotateX;
                     break;
                 case TcpAxis.RY:
-                    toolMovement = ToolMovement.Ry;
+                    toolMovement = ToolMovement.RotateY;
                     break;
                 case TcpAxis.RZ:
-                    toolMovement = ToolMovement.Rz;
+                    toolMovement = ToolMovement.RotateZ;
                     break;
                 default:
                     break;

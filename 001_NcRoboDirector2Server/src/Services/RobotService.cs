@@ -58,7 +58,7 @@ namespace NcRoboDirector2.Server.Services
     }
 
     /// <summary>
-    /// Location and status are read only while the connection is Open and stay null otherwise, so
+    /// Location and status are read only while the connection is CONNECTED and stay null otherwise, so
     /// callers must accept null for both on a closed connection.
     /// </summary>
     public RobotModel GetRobot(int id)
@@ -67,7 +67,7 @@ namespace NcRoboDirector2.Server.Services
       LocationModel locationModel = null;
       RobotStatusModel robotStatusModel = null;
 
-      if (connectionStatus == ConnectionStatus.Open)
+      if (connectionStatus == ConnectionStatus.CONNECTED)
       {
         locationModel = GetCurrentLocation(id);
         robotStatusModel = GetRobotStatus(id);

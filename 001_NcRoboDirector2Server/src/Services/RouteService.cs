@@ -245,7 +245,7 @@ namespace NcRoboDirector2.Server.Services
     }
 
     /// <summary>
-    /// A null path parameter gives a null path model. Any type other than Linear maps to PTP, so a
+    /// A null path parameter gives a null path model. Any type other than Linear maps to Fast, so a
     /// round trip through ConvertFromPathModel may change the type.
     /// </summary>
     private PathModel ConvertToPathModel(PathParameter path)
@@ -258,7 +258,7 @@ namespace NcRoboDirector2.Server.Services
           Acceleration = path.Acceleration,
           BlendRadius = path.Radius,
           Speed = path.Speed,
-          MovementType = path.PathType == RoutePathType.Linear ? MovementType.Linear : MovementType.PTP
+          MovementType = path.PathType == RoutePathType.Linear ? MovementType.Linear : MovementType.Fast
         };
       }
 
