@@ -155,10 +155,7 @@ namespace NcRoboDirector2.Core
             {
                 foreach (int id in GetRobotIDs())
                 {
-                    if (GetRobotConnectionStatus(id) != ConnectionStatus.NOT_CONNECTED)
-                    {
-                        await RobotDisconnect(id);
-                    }
+                    await DisconnectIfConnected(id);
                 }
 
                 lock (m_lock)
@@ -223,15 +220,7 @@ namespace NcRoboDirector2.Core
         /// <inheritdoc/>
         public async Task RobotDelete(int id)
         {
-            lock (m_lock)
-            {
-                GetRobotEntry(id);
-            }
-
-            if (GetRobotConnectionStatus(id) != ConnectionStatus.NOT_CONNECTED)
-            {
-                await RobotDisconnect(id);
-            }
+            await DisconnectIfConnected(id);
 
             List<int> freedRegionIDs;
             lock (m_lock)
@@ -274,8 +263,15 @@ namespace NcRoboDirector2.Core
         /// <inheritdoc/>
         public IRobotTypeDescription GetRobotTypeDescription(RobotType type)
         {
-            return m_robotApis.Select(api => api.GetRobotTypeDescription())
-                .FirstOrDefault(description => description != null && description.TypeID == (int)type);
+            return GetRobotApi(type)?.GetRobotTypeDescription();
+        }
+
+        /// <summary>
+        /// The module that serves the robot type: the one whose TypeID is the type's number.
+        /// </summary>
+        private IRobotApi GetRobotApi(RobotType type)
+        {
+            return m_robotApis.FirstOrDefault(api => api.GetRobotTypeDescription()?.TypeID == (int)type);
         }
 
         /// <inheritdoc/>
@@ -1417,7 +1413,7 @@ namespace NcRoboDirector2.Core
                     }
 
                     CheckHostFree(robot.Parameter.HostName, id);
-                    IRobotApi api = m_robotApis.FirstOrDefault(module => module.GetRobotTypeDescription().TypeID == (int)robot.Type)
+                    IRobotApi api = GetRobotApi(robot.Type)
                         ?? throw new RobotConnectionException($"No robot module serves the robot type {robot.Type}.");
                     try
                     {
@@ -1487,6 +1483,22 @@ namespace NcRoboDirector2.Core
                 connection.Dispose();
                 OnRobotConnectionStatusChanged(robot, null, ConnectionStatus.NOT_CONNECTED);
             });
+        }
+
+        /// <summary>
+        /// Disconnects the robot when it has a connection, also one that has not (or no longer) connected.
+        /// </summary>
+        private async Task DisconnectIfConnected(int id)
+        {
+            bool connected;
+            lock (m_lock)
+            {
+                connected = GetRobotEntry(id).Connection != null;
+            }
+            if (connected)
+            {
+                await RobotDisconnect(id);
+            }
         }
 
         /// <inheritdoc/>
@@ -1936,7 +1948,8 @@ namespace NcRoboDirector2.Core
                 controlStateChanged = robot.ControlState != controlState;
                 robot.ControlState = controlState;
                 location = FindLocation(robot, status);
-                locationChanged = JsonSerializer.Serialize(location) != JsonSerializer.Serialize(robot.Location);
+                locationChanged = location.PositionID != robot.Location.PositionID || location.RouteID != robot.Location.RouteID
+                    || location.RouteNodeKey != robot.Location.RouteNodeKey;
                 robot.Location = location;
             }
 
