@@ -290,7 +290,7 @@ namespace NcRoboDirector2.Core
         void UpdateGroup(int robotID, Group group);
 
         /// <summary>
-        /// Deletes a group; a group that still holds positions is refused.
+        /// Deletes a group; its positions are left without a group.
         /// </summary>
         /// <param name="robotID">The robot ID.</param>
         /// <param name="id">The group ID.</param>

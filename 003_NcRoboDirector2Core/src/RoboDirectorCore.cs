@@ -598,11 +598,9 @@ namespace NcRoboDirector2.Core
                 {
                     RobotEntry robot = GetRobotEntry(robotID);
                     GetGroupEntry(robot, id);
-
-                    int[] positionIDs = robot.Positions.Values.Where(position => position.GroupID == id).Select(position => position.ID).ToArray();
-                    if (positionIDs.Length > 0)
+                    foreach (Position position in robot.Positions.Values.Where(position => position.GroupID == id))
                     {
-                        throw new ArgumentException($"Group {id} holds the positions {string.Join(", ", positionIDs)}.");
+                        position.GroupID = Configuration.ID_NOT_SET;
                     }
 
                     robot.Groups.Remove(id);
@@ -756,6 +754,10 @@ namespace NcRoboDirector2.Core
                     robot.Routes.Remove(oldID);
                     route.ID = newID;
                     robot.Routes.Add(newID, route);
+                    if (robot.RouteID == oldID)
+                    {
+                        robot.RouteID = newID;
+                    }
                 }
             });
         }
@@ -828,10 +830,20 @@ namespace NcRoboDirector2.Core
             {
                 lock (m_lock)
                 {
-                    Route route = GetRouteEntry(GetRobotEntry(robotID), routeID);
+                    RobotEntry robot = GetRobotEntry(robotID);
+                    Route route = GetRouteEntry(robot, routeID);
                     GetNode(route, nodeKey);
                     route.Nodes.RemoveAt(nodeKey);
                     RenumberNodes(route);
+                    if (robot.RouteID == routeID && robot.RouteNodeKey == nodeKey)
+                    {
+                        robot.RouteID = Configuration.ID_NOT_SET;
+                        robot.RouteNodeKey = Configuration.ID_NOT_SET;
+                    }
+                    else if (robot.RouteID == routeID && robot.RouteNodeKey > nodeKey)
+                    {
+                        robot.RouteNodeKey--;
+                    }
                 }
             });
         }

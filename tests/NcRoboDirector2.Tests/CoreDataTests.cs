@@ -141,7 +141,7 @@ namespace NcRoboDirector2.Tests
         }
 
         [Fact]
-        public async Task Groups_CreateUpdateDeleteAndUsedOrUnknownGroupsAreRefused()
+        public async Task Groups_CreateUpdateDeleteLeavesTheirPositionsWithoutGroupAndUnknownGroupsAreRefused()
         {
             int robot = Robot("127.0.0.1");
             int group = await m_Core.CreateGroup(robot, new Group { Name = "Tools" });
@@ -151,9 +151,8 @@ namespace NcRoboDirector2.Tests
             Group stored = m_Core.GetGroup(robot, group);
             Assert.Equal(("Fixtures", "Left"), (stored.Name, stored.Description));
             int position = await m_Core.CreatePosition(robot, new Position { GroupID = group });
-            await Assert.ThrowsAsync<ArgumentException>(() => m_Core.DeleteGroup(robot, group));
-            await m_Core.DeletePosition(robot, position);
             await m_Core.DeleteGroup(robot, group);
+            Assert.Equal(Configuration.ID_NOT_SET, m_Core.GetPosition(robot, position).GroupID);
             Assert.Throws<GroupDoesNotExistException>(() => m_Core.GetGroup(robot, group));
         }
 

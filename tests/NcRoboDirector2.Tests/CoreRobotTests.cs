@@ -173,6 +173,13 @@ namespace NcRoboDirector2.Tests
             TestRobot.WaitUntil(() => m_Core.GetRobotLocation(first).RouteNodeKey == 2);
             Assert.Equal(-1, m_Core.GetRegion(region).RobotID);
             Assert.Equal(new[] { $"{first}:{region}:True", $"{first}:{region}:False" }, lockEvents);
+
+            m_Core.RemovePositionFromRoute(first, route, 1).Wait();
+            Assert.Equal((route, 1), (m_Core.GetRobotLocation(first).RouteID, m_Core.GetRobotLocation(first).RouteNodeKey));
+            m_Core.UpdateRouteID(first, route, 7).Wait();
+            Assert.Equal((7, 1), (m_Core.GetRobotLocation(first).RouteID, m_Core.GetRobotLocation(first).RouteNodeKey));
+            m_Core.RemovePositionFromRoute(first, 7, 1).Wait();
+            Assert.Equal(-1, m_Core.GetRobotLocation(first).RouteID);
         }
 
         [Fact]
