@@ -818,6 +818,10 @@ namespace NcRoboDirector2.Core
 
                     route.Nodes.InsertRange(nodeKey, nodes);
                     RenumberNodes(route);
+                    if (robot.RouteID == routeID && robot.RouteNodeKey >= nodeKey)
+                    {
+                        robot.RouteNodeKey += nodes.Count;
+                    }
                     return key;
                 }
             });

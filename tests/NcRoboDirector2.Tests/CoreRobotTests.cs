@@ -178,7 +178,9 @@ namespace NcRoboDirector2.Tests
             Assert.Equal((route, 1), (m_Core.GetRobotLocation(first).RouteID, m_Core.GetRobotLocation(first).RouteNodeKey));
             m_Core.UpdateRouteID(first, route, 7).Wait();
             Assert.Equal((7, 1), (m_Core.GetRobotLocation(first).RouteID, m_Core.GetRobotLocation(first).RouteNodeKey));
-            m_Core.RemovePositionFromRoute(first, 7, 1).Wait();
+            m_Core.AddPositionToRoute(first, 7, middle, 0, false).Wait();
+            Assert.Equal((7, 2), (m_Core.GetRobotLocation(first).RouteID, m_Core.GetRobotLocation(first).RouteNodeKey));
+            m_Core.RemovePositionFromRoute(first, 7, 2).Wait();
             Assert.Equal(-1, m_Core.GetRobotLocation(first).RouteID);
         }
 
