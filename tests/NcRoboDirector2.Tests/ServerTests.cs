@@ -274,8 +274,9 @@ namespace NcRoboDirector2.Tests
             Assert.Equal(1.0, created.GetProperty("coordinates").GetProperty("tcpCoordinates").GetProperty("zRot").GetDouble());
             Assert.Equal(Other, created.GetProperty("coordinates").GetProperty("jointSpaceCoordinates").EnumerateArray().Select(joint => joint.GetDouble()));
 
-            JsonElement updated = await Patch($"{url}/{id}", new { name = "Place", coordinates = position.coordinates });
+            JsonElement updated = await Patch($"{url}/{id}", new { name = "Place", type = 4, coordinates = position.coordinates });
             Assert.Equal("Place", updated.GetProperty("name").GetString());
+            Assert.Equal(4, updated.GetProperty("type").GetInt32());
             Assert.Equal(id, ID(updated));
             updated = await Patch($"{url}/{id}", new { id = 7, name = "Place", coordinates = position.coordinates });
             Assert.Equal(7, ID(updated));
@@ -330,7 +331,8 @@ namespace NcRoboDirector2.Tests
             int home = await Teach(robot, Home), other = await Teach(robot, Other);
             int left = ID(await Post("/api/regions", new { name = "Left" }, HttpStatusCode.Created));
             int right = ID(await Post("/api/regions", new { name = "Right" }, HttpStatusCode.Created));
-            string url = $"/api/robots/{robot}/routes/{await AddRoute(robot)}";
+            int routeID = await AddRoute(robot);
+            string url = $"/api/robots/{robot}/routes/{routeID}";
             int[] RegionsOf(JsonElement route, int key) => route.GetProperty("nodes")[key].GetProperty("regions").EnumerateArray().Select(ID).ToArray();
 
             JsonElement node = await Post($"{url}/nodes", new { positionID = home, key = 0 });
@@ -345,6 +347,8 @@ namespace NcRoboDirector2.Tests
 
             JsonElement route = await Put($"{url}/nodes/regions", new { regionId = left, routeNodeKeys = new[] { 0, 1 } });
             Assert.Equal(new[] { left }, RegionsOf(route, 1));
+            // Node 0 holds both regions; putting it in one of them keeps that one.
+            await m_Factory.Services.GetRequiredService<IRoboDirectorCore>().AssignRegionToRouteNodes(right, robot, routeID, new[] { 0 });
             route = await Put($"{url}/nodes/regions", new { regionId = right, routeNodeKeys = new[] { 0 } });
             Assert.Equal(new[] { right }, RegionsOf(route, 0));
             route = await Put($"{url}/nodes/regions", new { regionId = (int?)null, routeNodeKeys = new[] { 1 } });

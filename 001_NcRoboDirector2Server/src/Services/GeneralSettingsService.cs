@@ -36,7 +36,14 @@ namespace NcRoboDirector2.Server.Services
 			{
 				await configContent.CopyToAsync(fileStream);
 			}
-			await m_roboDirector.LoadConfiguration(filePath, append);
+			try
+			{
+				await m_roboDirector.LoadConfiguration(filePath, append);
+			}
+			finally
+			{
+				File.Delete(filePath);
+			}
 		}
 	}
 }

@@ -147,9 +147,7 @@ namespace NcRoboDirector2.Server.Services
             int groupID = positionModel.GroupID ?? Configuration.ID_NOT_SET;
 
             Core.PositionType convertedPositionType;
-            // Only four client types are mapped; IntermediateFromSafety and a missing Type both
-            // fall to Regular, so that type read out by ConvertToPositionModel does not survive a
-            // round trip back.
+            // A missing Type falls to Regular.
             switch (positionModel.Type)
             {
                 case PositionType.Initial:
@@ -157,6 +155,9 @@ namespace NcRoboDirector2.Server.Services
                     break;
                 case PositionType.Intermediate:
                     convertedPositionType = Core.PositionType.Intermediate;
+                    break;
+                case PositionType.IntermediateFromSafety:
+                    convertedPositionType = Core.PositionType.IntermediateFromSafety;
                     break;
                 case PositionType.Regular:
                     convertedPositionType = Core.PositionType.Regular;

@@ -103,8 +103,8 @@ namespace NcRoboDirector2.Server.Services
 
     /// <summary>
     /// A null regionID strips every region from the given nodes. A non-null one leaves that region
-    /// as the only one on them: all of a node's regions are withdrawn once it holds any other
-    /// region, and the target is then reassigned where needed.
+    /// as the only one on them: a node's other regions are withdrawn, and the target is assigned
+    /// where it is missing.
     /// </summary>
     public async Task UpdateRouteNodeRegions(int robotID, int routeID, int? regionID, IList<int> nodeKeys)
     {
@@ -133,7 +133,7 @@ namespace NcRoboDirector2.Server.Services
         // distinguish node withdrawal from different regions for batched operation
         if ((regionID == null || node.Regions.Any(k => (k != regionID))))
         {
-          foreach (var currentRegionID in node.Regions)
+          foreach (var currentRegionID in node.Regions.Where(r => r != regionID))
           {
             if (nodesToWithdrawFromRegion.ContainsKey(currentRegionID))
             {
