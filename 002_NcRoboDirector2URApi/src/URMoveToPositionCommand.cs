@@ -38,9 +38,9 @@ namespace NcRoboDirector2.URApi
                 {
                     if (m_MovementSettings.UseToolSpaceCoordinates)
                     {
-                        // Cartesian positions stay as given. Other positions get the tool offset
+                        // Joint-space positions stay as given. Other positions get the tool offset
                         // and are switched to tool coordinates for the move.
-                        if (targetPositions[t].PreferredComparison != PositionInfo.Comparison.Cartesian)
+                        if (targetPositions[t].PreferredComparison != PositionInfo.Comparison.JointSpace)
                         {
                             targetPositions[t] = targetPositions[t].WithToolOffset(m_MovementSettings.ToolOffset);
                             targetPositions[t].SetPreferredComparison(true, true); // use tool-coordinates when moving

@@ -212,7 +212,7 @@ namespace NcRoboDirector2.URApi
 
                     case URRobotMode.ROBOT_MODE_CONFIRM_SAFETY:
                     case URRobotMode.ROBOT_MODE_IDLE:
-                        TempStatus.RobotMode = RobotMode.ERROR;
+                        TempStatus.RobotMode = RobotMode.NOT_READY;
                         break;
 
                     // Only RUNNING with NORMAL or REDUCED safety counts as READY; every other
@@ -514,8 +514,9 @@ namespace NcRoboDirector2.URApi
                     subpackageTypesBitFlags |= (1 << (int)type);
                 }
 
-                // A length reaching or passing the end of the buffer ends the walk.
-                if (subpackageLength >= message.Length)
+                // A length of zero or less, or one reaching or passing the end of the buffer, ends
+                // the walk.
+                if (subpackageLength <= 0 || subpackageLength >= message.Length)
                 {
                     // No more packages
                     message = null;

@@ -619,7 +619,7 @@ namespace NcRoboDirector2.URApi
 
             //Give a pending connection a short moment
             if (
-                (m_roboConnectionProtocol.IsConnectionPending() || m_roboConnectionProtocol.IsConnectionPending()) &&
+                (m_roboConnectionProtocol.IsConnectionPending() || m_roboConnectionDashboard.IsConnectionPending()) &&
                 !cancellation.IsCancellationRequested)
             {
                 Thread.Sleep(5);
@@ -728,9 +728,10 @@ namespace NcRoboDirector2.URApi
                     }
                     Thread.Sleep(m_readMessageDelay);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    continue;
+                    Logger.AddEntry(LoggingLevelInfo.Error, string.Format(Resources.strErrMessageReceive, ex.Message));
+                    m_ReconnectToRobot.Set();
                 }
             }
         }

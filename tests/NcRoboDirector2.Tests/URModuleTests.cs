@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using NcRoboDirector2.Core;
 using NcRoboDirector2.URApi;
 using Xunit;
@@ -62,7 +63,10 @@ namespace NcRoboDirector2.Tests
             Assert.Equal(6, m_Status.Status.JointsData.Count);
             Assert.Equal(RobotMode.ERROR, m_Status.Status.RobotMode);
 
-            Assert.True(Run(RobotCommandTypeInfo.PowerOn, null, out _));
+            // Powered on, the arm idles until its brakes are released.
+            Task<bool> powerOn = m_Queue.Enqueue(m_Api.GetCommand(RobotCommandTypeInfo.PowerOn, null));
+            TestRobot.WaitUntil(() => m_Status.Status.RobotMode == RobotMode.NOT_READY);
+            Assert.True(powerOn.Result);
 
             TestRobot.WaitUntil(() => m_Status.Status.RobotMode == RobotMode.READY);
             Assert.Equal(SafetyMode.NORMAL, m_Status.Status.SafetyMode);
@@ -77,6 +81,13 @@ namespace NcRoboDirector2.Tests
             Assert.True(Run(RobotCommandTypeInfo.MovePTP, Target(joints), out _));
 
             Assert.Equal(joints, m_Robot.Joints.Select(j => Math.Round(j, 6)));
+
+            // With the tool offset in tool coordinates, a Cartesian target is moved by the offset.
+            Dictionary<string, object> offsetTarget = Target(joints);
+            offsetTarget["positionInfo"] = new PositionInfo(new[] { 0.4, 0.1, 0.4, 0, 0, 0 }, joints, PositionInfo.Comparison.Cartesian);
+            offsetTarget["movementSettings"] = new RobotMovementSettings { UseOffset = true, UseToolSpaceCoordinates = true, ToolOffset = new[] { 0, 0, 0.1, 0, 0, 0 } };
+            Assert.True(Run(RobotCommandTypeInfo.MovePTP, offsetTarget, out _));
+            Assert.Equal(new[] { 0.4, 0.1, 0.5, 0, 0, 0 }, m_Robot.ToolPose.Select(v => Math.Round(v, 6)));
         }
 
         [Fact]
@@ -110,9 +121,17 @@ namespace NcRoboDirector2.Tests
             TestRobot.WaitUntil(() => m_Status.Status.RobotMode == RobotMode.LOCKED);
         }
 
-        [Fact]
-        public void SafetyModesMapToTheCoreSafetyModes()
+        private class DecodingStatusUpdater : URRobotStatusUpdater
         {
+            public void Decode(byte[] message) => OnNewProtocolMessage(this, message);
+        }
+
+        [Fact]
+        public void StatusDecodingMapsSafetyModesAndEndsAtAnEmptySubpackage()
+        {
+            // A state message whose only sub-package, of an unknown type, gives its length as 0.
+            Assert.True(Task.Run(() => new DecodingStatusUpdater().Decode(new byte[] { 0, 0, 0, 10, 16, 0, 0, 0, 0, 2 })).Wait(2000));
+
             Assert.Null(URRobotStatusUpdater.ConvertURSafetyModeToSafetyMode(null));
             Assert.Equal(SafetyMode.PROTECTIVE_STOP, URRobotStatusUpdater.ConvertURSafetyModeToSafetyMode(URSafetyMode.SAFETY_MODE_PROTECTIVE_STOP));
             Assert.Equal(SafetyMode.FAULT, URRobotStatusUpdater.ConvertURSafetyModeToSafetyMode(URSafetyMode.SAFETY_MODE_FAULT));
